@@ -1,0 +1,10 @@
+namespace Garmelia.FinderKeeperServer.Interfaces
+{
+    public interface IGameComponent
+    {
+        int Init();
+        int Deinit();
+        int Update();
+        int Reset();
+    }
+}

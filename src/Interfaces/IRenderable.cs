@@ -1,0 +1,7 @@
+namespace Garmelia.FinderKeeperServer.Interfaces
+{
+    interface IRenderable
+    {
+        int Render();
+    }
+}
