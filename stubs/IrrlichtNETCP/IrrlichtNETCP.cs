@@ -27,7 +27,7 @@ namespace IrrlichtNETCP
 
     public struct Dimension2D
     {
-        public int Width, Height;
+        internal int Width, Height;
 
         public Dimension2D(int width, int height)
         {
@@ -38,7 +38,7 @@ namespace IrrlichtNETCP
 
     public struct Dimension2Df
     {
-        public float Width, Height;
+        internal float Width, Height;
 
         public Dimension2Df(float width, float height)
         {
@@ -71,7 +71,7 @@ namespace IrrlichtNETCP
 
     public struct Color
     {
-        public int A, R, G, B;
+        internal int A, R, G, B;
 
         public Color(int a, int r, int g, int b)
         {
@@ -137,12 +137,12 @@ namespace IrrlichtNETCP
 
     public struct Line3D
     {
-        public Vector3D Start, End;
+        internal Vector3D Start, End;
     }
 
     public struct Triangle3D
     {
-        public Vector3D PointA, PointB, PointC;
+        internal Vector3D PointA, PointB, PointC;
     }
 
     public class Texture
@@ -316,7 +316,7 @@ namespace IrrlichtNETCP
     {
     }
 
-    public class TriangleSelector : IDisposable
+    public class TriangleSelector
     {
         private Mesh mesh;
         private SceneNode node;
@@ -542,7 +542,6 @@ namespace IrrlichtNETCP
     {
         public string WorkingDirectory
         {
-            get { return Directory.GetCurrentDirectory(); }
             set { Directory.SetCurrentDirectory(value); }
         }
     }
