@@ -36,14 +36,11 @@ namespace IrrlichtNETCP
         }
     }
 
+    // sizes and colours of what is drawn: nothing is drawn, so they are not kept
     public struct Dimension2Df
     {
-        internal float Width, Height;
-
         public Dimension2Df(float width, float height)
         {
-            Width = width;
-            Height = height;
         }
     }
 
@@ -71,14 +68,8 @@ namespace IrrlichtNETCP
 
     public struct Color
     {
-        internal int A, R, G, B;
-
         public Color(int a, int r, int g, int b)
         {
-            A = a;
-            R = r;
-            G = g;
-            B = b;
         }
     }
 
@@ -152,9 +143,6 @@ namespace IrrlichtNETCP
     public class Material
     {
         public float MaterialTypeParam;
-        internal bool Lighting = true;
-        internal MaterialType Type;
-        internal Texture Texture;
     }
 
     public class Mesh
@@ -261,19 +249,17 @@ namespace IrrlichtNETCP
         {
         }
 
+        // how a node is drawn: nothing is drawn, so it is not kept
         public void SetMaterialFlag(MaterialFlag flag, bool value)
         {
-            material.Lighting = value;
         }
 
         public void SetMaterialType(MaterialType type)
         {
-            material.Type = type;
         }
 
         public void SetMaterialTexture(int layer, Texture texture)
         {
-            material.Texture = texture;
         }
 
         public Material GetMaterial(int index)
