@@ -42,6 +42,7 @@ namespace Garmelia.FinderKeeperServer {
 
         private StreamWriter file;
         private StringBuilder tempLogString;
+        private Thread writerThread;
         
         public int Init()
         {
@@ -54,6 +55,8 @@ namespace Garmelia.FinderKeeperServer {
         public int Deinit()
         {
             if (file != null) {
+                WritesLogToFile();
+                writerThread.Join();
                 file.Flush(); file.Close();
             }
         
@@ -101,7 +104,11 @@ namespace Garmelia.FinderKeeperServer {
             string filename = LogFolderPrefix + DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
             string logString = LogType.Header.ToString() + ',' + inputUsedCode + ',' + numberOfPlayersPerCharacter;
 
-            if (file != null) file.Close();
+            if (file != null) {
+                WritesLogToFile();
+                writerThread.Join();
+                file.Close();
+            }
             try {
                 file = new StreamWriter(filename);
             }
@@ -133,15 +140,17 @@ namespace Garmelia.FinderKeeperServer {
         
         void WritesLogToFile()
         {
+            // one writer at a time: the previous one still reads the thread queue
+            if (writerThread != null) writerThread.Join();
             threadQueueLength = currentLogQueueIndex;
             LogData[] tmp = threadQueue;
             threadQueue = logQueue;
             logQueue = tmp;
             currentLogQueueIndex = 0;
             
-            Thread thread = new Thread(new ThreadStart(WriterThread));
-            thread.IsBackground = true;
-            thread.Start();
+            writerThread = new Thread(new ThreadStart(WriterThread));
+            writerThread.IsBackground = true;
+            writerThread.Start();
         }
         
         void WriterThread()

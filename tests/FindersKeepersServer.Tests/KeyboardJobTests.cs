@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -133,8 +134,13 @@ namespace Garmelia.FinderKeeperServer.Tests
         {
             Frames(200);
             Assert.Equal("Header,0,1", LogLines()[0]);
+            string firstLog = new DirectoryInfo("log").GetFiles("gameLog*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+            Thread.Sleep(1000);
 
             PickInMenu(3, 5, 7);
+
+            // the first round's log ends with what was still queued
+            Assert.Contains("185;Position;3;", File.ReadAllText(firstLog));
 
             Assert.Equal(40, Game.Timer);
             Assert.Equal(new[] { "Header,0,2" }, LogLines());
@@ -185,6 +191,10 @@ namespace Garmelia.FinderKeeperServer.Tests
             {
                 Assert.Matches(@"^" + (30 + i / 4 * 31) + ";Position;" + i % 4 + @";-?[\d.]+;-?[\d.]+;0;0;$", positions[i]);
             }
+
+            // what is still queued at exit is written before the log closes
+            game.Deinit();
+            Assert.Contains("123;Position;3;", string.Join("\n", LogLines()));
         }
     }
 }

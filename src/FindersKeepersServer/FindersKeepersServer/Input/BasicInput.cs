@@ -183,7 +183,14 @@ namespace Garmelia.FinderKeeperServer.Input
             }
             catch
             {
-                keyboardDevice.Acquire();
+                // the window is not in the foreground: try again on the next frame
+                try
+                {
+                    keyboardDevice.Acquire();
+                }
+                catch
+                {
+                }
                 return -1;
             }
 

@@ -108,9 +108,12 @@ namespace Garmelia.FinderKeeperServer.Input
                             // copy all rawdata
                             byte[] localrawData = wiimoteDataList[wiimoteCode].rawdata;
 
-                            for (int i = 0; i < SizeOfRawData; i++)
+                            lock (localrawData)
                             {
-                                localrawData[i] = rawdata[i];
+                                for (int i = 0; i < SizeOfRawData; i++)
+                                {
+                                    localrawData[i] = rawdata[i];
+                                }
                             }
 
                         }
@@ -172,40 +175,43 @@ namespace Garmelia.FinderKeeperServer.Input
                 byte[] localrawData = localWiimoteData.rawdata;
                 
 
-                if (!localWiimoteData.isAvailable)
+                lock (localrawData)
                 {
-                    localWiimoteData.isAvailable = (localrawData[0] > 0);
-                }
-
-                if (localWiimoteData.isAvailable)
-                {
-                    localWiimoteData.buttonA = (localrawData[2] == 1);
-                    localWiimoteData.buttonB = (localrawData[3] == 1);
-
-                    byte dPad = localrawData[46];
-
-                    localWiimoteData.dpadUp = ((dPad & 1 << 0) == 1 << 0);
-                    localWiimoteData.dpadDown = ((dPad & 1 << 1) == 1 << 1);
-                    localWiimoteData.dpadLeft = ((dPad & 1 << 2) == 1 << 2);
-                    localWiimoteData.dpadRight = ((dPad & 1 << 4) == 1 << 4);
-
-
-                    localWiimoteData.X = BitConverter.ToDouble(localrawData, 4);
-                    localWiimoteData.Y = BitConverter.ToDouble(localrawData, 12);
-                    localWiimoteData.Z = BitConverter.ToDouble(localrawData, 20);
-
-                    localWiimoteData.isIr1Active = (localrawData[28] == 1);
-                    if (localWiimoteData.isIr1Active)
+                    if (!localWiimoteData.isAvailable)
                     {
-                        localWiimoteData.IR1X = BitConverter.ToInt32(localrawData, 29);
-                        localWiimoteData.IR1Y = BitConverter.ToInt32(localrawData, 33);
+                        localWiimoteData.isAvailable = (localrawData[0] > 0);
                     }
 
-                    localWiimoteData.isIr2Active = (localrawData[37] == 1);
-                    if (localWiimoteData.isIr2Active)
+                    if (localWiimoteData.isAvailable)
                     {
-                        localWiimoteData.IR2X = BitConverter.ToInt32(localrawData, 38);
-                        localWiimoteData.IR2Y = BitConverter.ToInt32(localrawData, 42);
+                        localWiimoteData.buttonA = (localrawData[2] == 1);
+                        localWiimoteData.buttonB = (localrawData[3] == 1);
+
+                        byte dPad = localrawData[46];
+
+                        localWiimoteData.dpadUp = ((dPad & 1 << 0) == 1 << 0);
+                        localWiimoteData.dpadDown = ((dPad & 1 << 1) == 1 << 1);
+                        localWiimoteData.dpadLeft = ((dPad & 1 << 2) == 1 << 2);
+                        localWiimoteData.dpadRight = ((dPad & 1 << 4) == 1 << 4);
+
+
+                        localWiimoteData.X = BitConverter.ToDouble(localrawData, 4);
+                        localWiimoteData.Y = BitConverter.ToDouble(localrawData, 12);
+                        localWiimoteData.Z = BitConverter.ToDouble(localrawData, 20);
+
+                        localWiimoteData.isIr1Active = (localrawData[28] == 1);
+                        if (localWiimoteData.isIr1Active)
+                        {
+                            localWiimoteData.IR1X = BitConverter.ToInt32(localrawData, 29);
+                            localWiimoteData.IR1Y = BitConverter.ToInt32(localrawData, 33);
+                        }
+
+                        localWiimoteData.isIr2Active = (localrawData[37] == 1);
+                        if (localWiimoteData.isIr2Active)
+                        {
+                            localWiimoteData.IR2X = BitConverter.ToInt32(localrawData, 38);
+                            localWiimoteData.IR2Y = BitConverter.ToInt32(localrawData, 42);
+                        }
                     }
                 }
 
