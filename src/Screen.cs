@@ -92,10 +92,10 @@ namespace Garmelia.FinderKeeperServer
             basicInput = Game.BasicInput;
 
             /* for debug purpose */
-            debugWiimoteData = new InputManager.WiimoteData[16];
-            debugWiimoteStatus = new StringBuilder[16];
+            debugWiimoteData = new InputManager.WiimoteData[InputManager.MaxConnectedWiimotes];
+            debugWiimoteStatus = new StringBuilder[InputManager.MaxConnectedWiimotes];
             
-            for (index = 0; index < 16; index++)
+            for (index = 0; index < InputManager.MaxConnectedWiimotes; index++)
             {
                 debugWiimoteData[index] = Game.WiimoteManager.GetWiimoteData(index);
                 debugWiimoteStatus[index] = new StringBuilder();
@@ -155,7 +155,7 @@ namespace Garmelia.FinderKeeperServer
         {
             int index;
 
-            for (index = 0; index < 16; index++)
+            for (index = 0; index < InputManager.MaxConnectedWiimotes; index++)
             {
                 debugWiimoteData[index] = null;
                 debugWiimoteStatus[index] = null;
@@ -177,14 +177,12 @@ namespace Garmelia.FinderKeeperServer
         {
             int index;
             SimpleChar singlePlayer;
-            int maxSupportedPlayers;
             
             switch (currentDisplayedScreen)
             {
                 case ScreenStatusType.PlayScreen:
-                    maxSupportedPlayers = 16;
                     scoreStatus.Length = 0;
-                    for (index = 0; index < maxSupportedPlayers; index++)
+                    for (index = 0; index < CharacterManager.MaxNumOfCharacters; index++)
                     {
                         singlePlayer = playerList.GetCharacter(index);
                         if (singlePlayer != null)
@@ -290,7 +288,7 @@ namespace Garmelia.FinderKeeperServer
                 if (basicInput.DirectionRight)
                     inputStatus.Append("Direction Right is pressed\n");
 
-                for (index = 0; index < 16; index++)
+                for (index = 0; index < InputManager.MaxConnectedWiimotes; index++)
                 {
                     InputManager.WiimoteData dataTemp;
 
@@ -354,7 +352,7 @@ namespace Garmelia.FinderKeeperServer
                 
                 font.Draw(inputStatus.ToString(), new Position2D(5, 750), textColor, false, false);
                 
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < InputManager.MaxConnectedWiimotes; i++)
                 {
                     font.Draw(debugWiimoteStatus[i].ToString(), new Position2D(5, 100 + i * 20), textColor, false, false);
                 }

@@ -34,10 +34,10 @@ namespace Garmelia.FinderKeeperServer {
         int tickerGameFrame;
         int tickerCountdownWriter;
 
-        private LogData[] logQueue = new LogData[64];
+        private LogData[] logQueue = new LogData[MaxRecordNumberLogQueue];
         int currentLogQueueIndex;
         
-        private LogData[] threadQueue = new LogData[64];
+        private LogData[] threadQueue = new LogData[MaxRecordNumberLogQueue];
         int threadQueueLength;
 
         private StreamWriter file;
