@@ -368,7 +368,6 @@ namespace Garmelia.FinderKeeperServer.GameObject
 
         public override void SetAction(ActionStatus newStatusAction)
         {
-            BaseObject.ActionStatus prevStatusAction = Action;
             currentAction = newStatusAction;
             int oldAnimationSet = currentAnimationSet;
             switch (newStatusAction)
@@ -483,7 +482,7 @@ namespace Garmelia.FinderKeeperServer.GameObject
                     movingDirectionAngle[c] = Math.Atan2(y, x);
                     float tempRunningSpeed = runningSpeed[c];
                     tempRunningSpeed += .2f;
-                    if (tempRunningSpeed > (RunningSpeedMax / (float)numOfControllingPlayers))
+                    if (tempRunningSpeed > (RunningSpeedMax / numOfControllingPlayers))
                     {
                         tempRunningSpeed = RunningSpeedMax / numOfControllingPlayers;
                     }
@@ -646,7 +645,7 @@ namespace Garmelia.FinderKeeperServer.GameObject
                 float y = (float)wiimoteData[c].Z;
                 movingDirectionAngle[c] = Math.Atan2(x, y);
 
-                float tempRunningSpeed = (float)(Math.Sqrt((double)(x * x + y * y)) * runningSpeedMax);
+                float tempRunningSpeed = (float)(Math.Sqrt(x * x + y * y) * runningSpeedMax);
                 tempRunningSpeed /= numOfControllingPlayers;
                 if (tempRunningSpeed > runningSpeedMax)
                 {

@@ -161,7 +161,7 @@ namespace Garmelia.FinderKeeperServer.Input {
 
                 InputManager.WiimoteData wiiData = Game.WiimoteManager.GetWiimoteData(i);
                 if (wiiData.isIr1Active && wiiData.isIr2Active) {
-                    int x = (int)(wiiData.IR1X + wiiData.IR2X) / 2;
+                    int x = (wiiData.IR1X + wiiData.IR2X) / 2;
                     
                     x = ((x - 200) * 1024) / 600;
                     x = 1024 - x;
