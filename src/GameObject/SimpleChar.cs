@@ -784,23 +784,23 @@ namespace Garmelia.FinderKeeperServer.GameObject
         private Direction CalculateDirection(double angleRad)
         {
             Direction tempdir = Direction.South;
-            double sixtyDegree = Math.PI / 4;
-            double thirtyDegree = sixtyDegree / 2.0;
-            if (angleRad > -thirtyDegree)
+            double sectorAngle = Math.PI / 4;
+            double halfSectorAngle = sectorAngle / 2.0;
+            if (angleRad > -halfSectorAngle)
             {
-                if (angleRad < (thirtyDegree))
+                if (angleRad < (halfSectorAngle))
                 {
                     tempdir = Direction.North;
                 }
-                else if (angleRad < (thirtyDegree + sixtyDegree))
+                else if (angleRad < (halfSectorAngle + sectorAngle))
                 {
                     tempdir = Direction.NorthEast;
                 }
-                else if (angleRad < (5 * thirtyDegree))
+                else if (angleRad < (5 * halfSectorAngle))
                 {
                     tempdir = Direction.East;
                 }
-                else if (angleRad < (Math.PI - thirtyDegree))
+                else if (angleRad < (Math.PI - halfSectorAngle))
                 {
                     tempdir = Direction.SouthEast;
                 }
@@ -812,19 +812,19 @@ namespace Garmelia.FinderKeeperServer.GameObject
             else
             {
                 angleRad = -angleRad;
-                if (angleRad < (thirtyDegree))
+                if (angleRad < (halfSectorAngle))
                 {
                     tempdir = Direction.North;
                 }
-                else if (angleRad < (thirtyDegree + sixtyDegree))
+                else if (angleRad < (halfSectorAngle + sectorAngle))
                 {
                     tempdir = Direction.NorthWest;
                 }
-                else if (angleRad < (5 * thirtyDegree))
+                else if (angleRad < (5 * halfSectorAngle))
                 {
                     tempdir = Direction.West;
                 }
-                else if (angleRad < (Math.PI - thirtyDegree))
+                else if (angleRad < (Math.PI - halfSectorAngle))
                 {
                     tempdir = Direction.SouthWest;
                 }
